@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -49,9 +50,11 @@ public class SetupFormTests : IDisposable
         return eng;
     }
 
-    // Picks a folder under the home folder ("Personal") in the browse dialog and presses OK.
+    // Picks a folder under the home folder ("Personal") in the browse dialog, presses OK and waits
+    // for the line that the check logs.
     void Browse(string name)
     {
+        int lines = Log.Split('\n').Length;
         Click("استعراض...");
         Wait(() => On(() => Application.OpenForms.Count > 1));
         On(() =>
@@ -64,6 +67,17 @@ public class SetupFormTests : IDisposable
             All(dlg).OfType<Button>().Single(b => b.Text == "OK").PerformClick();
             return 0;
         });
+        Wait(() => Log.Split('\n').Length > lines);
+    }
+
+    string Ini(string eng) => File.ReadAllText(Path.Combine(eng, "bio3.ini"));
+    int Count(string line) => Log.Split('\n').Count(l => l == line);
+
+    void Install()
+    {
+        int done = Count("تعريب: سامر V1");
+        Click("ثبّت التعريب");
+        Wait(() => Count("تعريب: سامر V1") > done);
     }
 
     static Control[] All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))).ToArray();
@@ -104,5 +118,73 @@ public class SetupFormTests : IDisposable
         Browse(Path.GetFileName(dir));
         Wait(() => Log.Contains("الحالة: التعريب غير مثبت."));
         Assert.Equal(dir, PathBox);
+    }
+
+    [Fact]
+    public void InstallWritesThePayloadAndRedirectsBio3Ini()
+    {
+        string eng = Game();
+        Browse(Path.GetFileName(dir));
+        Install();
+        Assert.Contains("تم نسخ 3 ملف.", Log);
+        Assert.Contains("تم تثبيت التعريب بنجاح! استمتع باللعبة.", Log);
+        foreach (var d in new[] { "DATA_AU/ETC2", "DATA_U/ETC2", "DATA_U/RDT" })
+            Assert.True(File.Exists(Path.Combine(eng, d, "placeholder")), d);
+        var bytes = File.ReadAllBytes(Path.Combine(eng, "bio3.ini"));
+        Assert.All(bytes, b => Assert.True(b < 128));
+        Assert.Equal(new[] { "[Data]", @"Rofs1=.\rofs1.dat", @"Rofs2=.\DATA_AU\ETC2", @"Rofs4=.\DATA_U\ETC2", @"Rofs13=.\DATA_U\RDT", "Width=1024" }, File.ReadAllLines(Path.Combine(eng, "bio3.ini")));
+        Assert.Equal(100, On(() => form.Controls.OfType<ProgressBar>().Single().Value));
+        Assert.True(On(() => form.Controls.OfType<Button>().All(b => b.Enabled)));
+        Browse(Path.GetFileName(dir));
+        Wait(() => Log.Contains("الحالة: التعريب مثبت."));
+    }
+
+    [Fact]
+    public void SecondInstallKeepsTheFirstBackup()
+    {
+        string eng = Game(), original = Ini(eng);
+        Browse(Path.GetFileName(dir));
+        Install();
+        Install();
+        Assert.Equal(original, File.ReadAllText(Path.Combine(eng, "bio3.ini.pelvolor_backup")));
+        Assert.Equal(1, Count("تم حفظ نسخة احتياطية من الإعدادات."));
+    }
+
+    [Fact]
+    public void InstallRefusesWithoutAGameFolderAndWhileTheGameRuns()
+    {
+        Click("ثبّت التعريب");
+        Wait(() => Log.Contains("اختر مجلد اللعبة أولاً."));
+        string eng = Game(), original = Ini(eng), fake = Path.Combine(dir, "ResidentEvil3");
+        File.Copy("/bin/sleep", fake);
+        Browse(Path.GetFileName(dir));
+        using (var game = Process.Start(fake, "30"))
+        {
+            try
+            {
+                Click("ثبّت التعريب");
+                Wait(() => Log.Contains("أغلق اللعبة أولاً ثم أعد المحاولة."));
+            }
+            finally { game.Kill(); }
+        }
+        Assert.Equal(original, Ini(eng));
+        Assert.Equal(new[] { "ResidentEvil3.exe", "bio3.ini" }, Directory.GetFileSystemEntries(eng).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+    }
+
+    [Fact]
+    public void RemoveRestoresBio3IniAndDeletesTheTranslation()
+    {
+        string eng = Game();
+        File.WriteAllLines(Path.Combine(eng, "bio3.ini"), new[] { "[Data]", @"Rofs2=.\DATA_AU\ETC2", @"Rofs4=.\DATA_U\ETC2", @"Rofs13=.\DATA_U\RDT", "Width=1024" });
+        foreach (var d in new[] { "DATA_AU/ETC2", "DATA_U/RDT" }) Directory.CreateDirectory(Path.Combine(eng, d));
+        foreach (var f in new[] { "DATA_U/RDT/x", "version.dll", "ar_log.txt", "bio3.ini.pelvolor_backup" }) File.WriteAllText(Path.Combine(eng, f), "x");
+        Browse(Path.GetFileName(dir));
+        Wait(() => Log.Contains("الحالة: التعريب مثبت."));
+        Click("إزالة التعريب");
+        Wait(() => Log.Contains("تمت إزالة التعريب. اللعبة عادت كما كانت."));
+        Assert.Equal(new[] { "[Data]", @"Rofs2=.\rofs2.dat", @"Rofs4=.\rofs4.dat", @"Rofs13=.\rofs13.dat", "Width=1024" }, File.ReadAllLines(Path.Combine(eng, "bio3.ini")));
+        Assert.Equal(new[] { "ResidentEvil3.exe", "bio3.ini" }, Directory.GetFileSystemEntries(eng).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+        Browse(Path.GetFileName(dir));
+        Wait(() => Log.Contains("الحالة: التعريب غير مثبت."));
     }
 }
