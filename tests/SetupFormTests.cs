@@ -50,9 +50,9 @@ public class SetupFormTests : IDisposable
         return eng;
     }
 
-    // Picks a folder under the home folder ("Personal") in the browse dialog, presses OK and waits
-    // for the line that the check logs.
-    void Browse(string name)
+    // Picks the test's folder under the home folder ("Personal") in the browse dialog, presses OK
+    // and waits for the line that the check logs.
+    void Browse()
     {
         int lines = Log.Split('\n').Length;
         Click("استعراض...");
@@ -63,13 +63,14 @@ public class SetupFormTests : IDisposable
             var tree = All(dlg).OfType<TreeView>().Single();
             var home = tree.Nodes.Cast<TreeNode>().SelectMany(n => n.Nodes.Cast<TreeNode>()).First(n => n.Text == "Personal");
             home.Expand();
-            tree.SelectedNode = home.Nodes.Cast<TreeNode>().First(n => n.Text == name);
+            tree.SelectedNode = home.Nodes.Cast<TreeNode>().First(n => n.Text == Path.GetFileName(dir));
             All(dlg).OfType<Button>().Single(b => b.Text == "OK").PerformClick();
             return 0;
         });
         Wait(() => Log.Split('\n').Length > lines);
     }
 
+    static string[] Entries(string eng) => Directory.GetFileSystemEntries(eng).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal).ToArray();
     string Ini(string eng) => File.ReadAllText(Path.Combine(eng, "bio3.ini"));
     int Count(string line) => Log.Split('\n').Count(l => l == line);
 
@@ -115,7 +116,7 @@ public class SetupFormTests : IDisposable
     public void BrowseChecksTheChosenFolder()
     {
         Game();
-        Browse(Path.GetFileName(dir));
+        Browse();
         Wait(() => Log.Contains("الحالة: التعريب غير مثبت."));
         Assert.Equal(dir, PathBox);
     }
@@ -124,7 +125,7 @@ public class SetupFormTests : IDisposable
     public void InstallWritesThePayloadAndRedirectsBio3Ini()
     {
         string eng = Game();
-        Browse(Path.GetFileName(dir));
+        Browse();
         Install();
         Assert.Contains("تم نسخ 3 ملف.", Log);
         Assert.Contains("تم تثبيت التعريب بنجاح! استمتع باللعبة.", Log);
@@ -135,7 +136,7 @@ public class SetupFormTests : IDisposable
         Assert.Equal(new[] { "[Data]", @"Rofs1=.\rofs1.dat", @"Rofs2=.\DATA_AU\ETC2", @"Rofs4=.\DATA_U\ETC2", @"Rofs13=.\DATA_U\RDT", "Width=1024" }, File.ReadAllLines(Path.Combine(eng, "bio3.ini")));
         Assert.Equal(100, On(() => form.Controls.OfType<ProgressBar>().Single().Value));
         Assert.True(On(() => form.Controls.OfType<Button>().All(b => b.Enabled)));
-        Browse(Path.GetFileName(dir));
+        Browse();
         Wait(() => Log.Contains("الحالة: التعريب مثبت."));
     }
 
@@ -143,7 +144,7 @@ public class SetupFormTests : IDisposable
     public void SecondInstallKeepsTheFirstBackup()
     {
         string eng = Game(), original = Ini(eng);
-        Browse(Path.GetFileName(dir));
+        Browse();
         Install();
         Install();
         Assert.Equal(original, File.ReadAllText(Path.Combine(eng, "bio3.ini.pelvolor_backup")));
@@ -157,7 +158,7 @@ public class SetupFormTests : IDisposable
         Wait(() => Log.Contains("اختر مجلد اللعبة أولاً."));
         string eng = Game(), original = Ini(eng), fake = Path.Combine(dir, "ResidentEvil3");
         File.Copy("/bin/sleep", fake);
-        Browse(Path.GetFileName(dir));
+        Browse();
         using (var game = Process.Start(fake, "30"))
         {
             try
@@ -168,7 +169,7 @@ public class SetupFormTests : IDisposable
             finally { game.Kill(); }
         }
         Assert.Equal(original, Ini(eng));
-        Assert.Equal(new[] { "ResidentEvil3.exe", "bio3.ini" }, Directory.GetFileSystemEntries(eng).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+        Assert.Equal(new[] { "ResidentEvil3.exe", "bio3.ini" }, Entries(eng));
     }
 
     [Fact]
@@ -178,13 +179,13 @@ public class SetupFormTests : IDisposable
         File.WriteAllLines(Path.Combine(eng, "bio3.ini"), new[] { "[Data]", @"Rofs2=.\DATA_AU\ETC2", @"Rofs4=.\DATA_U\ETC2", @"Rofs13=.\DATA_U\RDT", "Width=1024" });
         foreach (var d in new[] { "DATA_AU/ETC2", "DATA_U/RDT" }) Directory.CreateDirectory(Path.Combine(eng, d));
         foreach (var f in new[] { "DATA_U/RDT/x", "version.dll", "ar_log.txt", "bio3.ini.pelvolor_backup" }) File.WriteAllText(Path.Combine(eng, f), "x");
-        Browse(Path.GetFileName(dir));
+        Browse();
         Wait(() => Log.Contains("الحالة: التعريب مثبت."));
         Click("إزالة التعريب");
         Wait(() => Log.Contains("تمت إزالة التعريب. اللعبة عادت كما كانت."));
         Assert.Equal(new[] { "[Data]", @"Rofs2=.\rofs2.dat", @"Rofs4=.\rofs4.dat", @"Rofs13=.\rofs13.dat", "Width=1024" }, File.ReadAllLines(Path.Combine(eng, "bio3.ini")));
-        Assert.Equal(new[] { "ResidentEvil3.exe", "bio3.ini" }, Directory.GetFileSystemEntries(eng).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
-        Browse(Path.GetFileName(dir));
+        Assert.Equal(new[] { "ResidentEvil3.exe", "bio3.ini" }, Entries(eng));
+        Browse();
         Wait(() => Log.Contains("الحالة: التعريب غير مثبت."));
     }
 }
