@@ -154,7 +154,7 @@ class SetupForm : Form
         // case-insensitive Distinct checks it once.
         foreach (var lib in libs.Distinct(StringComparer.OrdinalIgnoreCase))
         {
-            foreach (var cand in new[] { Path.Combine(lib, @"steamapps\common\4249120_Biohazard3"), Path.Combine(lib, GameFolder) })
+            foreach (var cand in new[] { Path.Combine(lib, @"steamapps\common\" + GameFolder), Path.Combine(lib, GameFolder) })
                 if (File.Exists(Path.Combine(cand, Marker))) { path.Text = cand; Log("تم العثور على اللعبة: " + cand, Color.LightGreen); Check(); return; }
         }
         Log("لم أجد اللعبة تلقائياً. اضغط \"استعراض\" واختر مجلدها.", Color.Orange);
